@@ -1,0 +1,14 @@
+using System;
+
+namespace WeighbridgeModule.Model
+{
+    class TicketUpdatedEventArgs : EventArgs
+    {
+        public TicketUpdatedEventArgs(Ticket ticket)
+        {
+            Ticket = ticket;
+        }
+
+        public Ticket Ticket { get; private set; }
+    }
+}
