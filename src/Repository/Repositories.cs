@@ -6,7 +6,7 @@ using WeighbridgeModule.Model;
 
 namespace WeighbridgeModule.Repository
 {
-    internal class TruckManager
+    internal partial class TruckManager
     {
         public static decimal GrossMassLimitValiationThreshold { get { throw new NotImplementedException(); } }
         public Truck FindTruckInLocalDatabase(string truckNumber) { throw new NotImplementedException(); }
