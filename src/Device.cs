@@ -7,9 +7,9 @@ namespace WeighbridgeModule
 {
     internal class Device
     {
-        public static Device Instance { get { throw new NotImplementedException(); } }
-        public List<ScaleDevice> Scales { get { throw new NotImplementedException(); } }
-        public ScaleDevice FindScale(string id) { throw new NotImplementedException(); }
+        public static Device Instance { get; } = new Device();
+        public List<ScaleDevice> Scales { get; } = new List<ScaleDevice>();
+        public ScaleDevice FindScale(string id) { return Scales.Find(x => x.Id == id); }
         public void UpdateTrafficLightWhenTicketIsSaved(string scaleId, ScaleDirection direction) { throw new NotImplementedException(); }
     }
 }
