@@ -243,9 +243,6 @@ namespace WeighbridgeModule
             return photo;
         }
 
-        public TicketChargeInfo RecaculateTotalCharge(Ticket ticket, BillingInfo rate) { throw new NotImplementedException(); }
-        public void LoadPrices() { throw new NotImplementedException(); }
-
         private static void NumberSubTickets(Ticket master)
         {
             for (int i = 0; i < master.SubTickets.Count; i++)

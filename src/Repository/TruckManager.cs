@@ -24,7 +24,5 @@ namespace WeighbridgeModule.Repository
         {
             return string.IsNullOrEmpty(truckNumber) ? null : LocalDatabase.Connection.Find<Truck>(truckNumber);
         }
-
-        public Task UpdateTruckTareWeight(Truck truck) { throw new NotImplementedException(); }
     }
 }
