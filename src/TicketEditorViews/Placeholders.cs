@@ -16,20 +16,4 @@ namespace WeighbridgeModule.TicketEditorViews
     {
         public ScaleDevice Scale { get; set; }
     }
-
-    public class ManualWeightInputForm : Form
-    {
-        public WeightData Weight { get; set; }
-    }
-
-    public class TareWeightForm : Form
-    {
-        internal ViewModel.TicketViewModel ViewModel { get; set; }
-        public bool TareWeightUpdated { get; set; }
-    }
-
-    public class OverweightWarningForm : Form
-    {
-        internal ViewModel.TicketViewModel ViewModel { get; set; }
-    }
 }
