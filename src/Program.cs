@@ -1,5 +1,10 @@
 using System;
+using System.IO;
+using System.Windows.Forms;
+using GenLib.Utils;
 using WeighbridgeModule.Config;
+using WeighbridgeModule.TicketEditorViews;
+using WeighbridgeModule.ViewModel;
 
 namespace WeighbridgeModule
 {
@@ -8,6 +13,8 @@ namespace WeighbridgeModule
     /// </summary>
     internal static class Program
     {
+        private static readonly string LogSource = "Program";
+
         /// <summary>
         /// The program's settings.
         /// </summary>
@@ -16,7 +23,34 @@ namespace WeighbridgeModule
         [STAThread]
         static void Main(string[] args)
         {
-            throw new NotImplementedException();
+            Application.EnableVisualStyles();
+            Application.Run(Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WeighbridgeModule.json"), args));
+        }
+
+        /// <summary>
+        /// Reads the settings, opens the session and the scales, and makes the window of the ticket
+        /// whose number is the first argument, or of a new ticket.
+        /// </summary>
+        internal static Form Start(string settingsFile, string[] args)
+        {
+            Settings = AppConfig.Load(settingsFile);
+            Logger.LogFile = Settings.LogFile;
+            Logger.Info(LogSource, string.Format("Started with {0}", settingsFile));
+
+            var session = new Session();
+            Device.Open();
+            var ticket = args.Length > 0 ? session.FindTicket(args[0]) : session.CreateNewTicket();
+            if (ticket == null)
+            {
+                throw new ArgumentException(string.Format("Ticket #{0} is not found.", args[0]));
+            }
+
+            var viewModel = new TicketViewModel(session, ticket);
+            viewModel.Init();
+            var form = new Form { Text = string.Format("Ticket #{0}", viewModel.TicketNumber), ClientSize = new System.Drawing.Size(444, 177) };
+            form.Controls.Add(new WeightEditorView { ViewModel = viewModel, Dock = DockStyle.Fill });
+            form.FormClosed += (sender, e) => viewModel.Dispose();
+            return form;
         }
     }
 }
