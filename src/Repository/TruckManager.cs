@@ -1,13 +1,13 @@
-using System;
 using System.Threading.Tasks;
 using RMSLib.AppData;
+using WeighbridgeModule.com.wastedge.www2;
 
 namespace WeighbridgeModule.Repository
 {
     /// <summary>
     /// The trucks known to the site.
     /// </summary>
-    internal partial class TruckManager
+    internal class TruckManager
     {
         /// <summary>
         /// Gross mass limits (tonnes) below this are not checked.
@@ -23,6 +23,15 @@ namespace WeighbridgeModule.Repository
         public Truck FindTruckInLocalDatabase(string truckNumber)
         {
             return string.IsNullOrEmpty(truckNumber) ? null : LocalDatabase.Connection.Find<Truck>(truckNumber);
+        }
+
+        /// <summary>
+        /// Sends the truck's new tare weight to the server, then stores the truck locally; a server failure throws.
+        /// </summary>
+        public async Task UpdateTruckTareWeight(Truck truck)
+        {
+            await Task.Run(() => new TruckTrackerService().UpdateTruckTareWeight(truck.TruckNumber, truck.TareWeightInKg, truck.TareWeightDate, truck.TareWeightExpiryDate));
+            LocalDatabase.Connection.InsertOrReplace(truck);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace WeighbridgeModule.Tests
         }
 
         // Points the server stand-in at a file in the test folder holding these records.
-        static string Server(TestEnvironment env, BillingInfo[] prices, Truck[] trucks)
+        internal static string Server(TestEnvironment env, BillingInfo[] prices, Truck[] trucks)
         {
             var path = Path.Combine(env.Folder, "server.json");
             File.WriteAllText(path, JsonConvert.SerializeObject(new { Prices = prices, Trucks = trucks }));

@@ -58,9 +58,10 @@ namespace WeighbridgeModule.Tests
         [Fact]
         public void TareSavedFromTheScaleBecomesTheTicketsWeightOut()
         {
-            using (new TestEnvironment())
+            using (var env = new TestEnvironment())
             using (var form = new Form())
             {
+                ChargeTests.Server(env, new BillingInfo[0], new[] { new Truck { TruckNumber = "T1" } });
                 Program.Settings.Scales.Add(new ScaleSettings { Id = "S1", Name = "Scale 1" });
                 var vm = NewInTicket(new Truck { TruckNumber = "T1", PlateNumber = "ABC123" });
                 var view = ShowEditor(form, vm);
