@@ -20,8 +20,6 @@ namespace WeighbridgeModule.Tests
 
         public void Dispose()
         {
-            Program.Settings.Scales.Clear();
-            Device.Open();
             m_env.Dispose();
         }
 

@@ -49,8 +49,6 @@ namespace WeighbridgeModule.Tests
                     Assert.Equal("12,340 kg", weightIn.Text);
                     form.Close();
                 }
-                Program.Settings.Scales.Clear();
-                Device.Open();
             }
         }
     }

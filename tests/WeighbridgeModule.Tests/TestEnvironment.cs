@@ -9,7 +9,7 @@ using Xunit;
 namespace WeighbridgeModule.Tests
 {
     /// <summary>
-    /// A fresh temporary folder with the program's settings pointing into it, and the log file there.
+    /// A fresh temporary folder with the program's settings pointing into it, the log file there, and no scales open.
     /// </summary>
     internal class TestEnvironment : IDisposable
     {
@@ -24,6 +24,7 @@ namespace WeighbridgeModule.Tests
                 AttachmentsFolder = Path.Combine(Folder, "Attachments"),
                 OutputFolder = Path.Combine(Folder, "Output"),
             };
+            Device.Open();
         }
 
         public string Folder { get; private set; }
