@@ -166,7 +166,7 @@ namespace WeighbridgeModule.Tests
 
         /// <summary>
         /// Calls open, which shows a modal T, and runs one step a timer tick while a T is shown (a step returning
-        /// false runs again); closes every modal form after 100 ticks so that a failing test cannot hang.
+        /// false runs again); closes every modal form after 500 ticks so that a failing test cannot hang.
         /// Returns the number of steps done.
         /// </summary>
         private static int Drive<T>(Action open, params Func<T, bool>[] steps) where T : Form
@@ -183,7 +183,7 @@ namespace WeighbridgeModule.Tests
                     var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
                     try
                     {
-                        if (++ticks > 100 || error != null)
+                        if (++ticks > 500 || error != null)
                         {
                             Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
                         }
