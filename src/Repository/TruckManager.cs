@@ -28,10 +28,11 @@ namespace WeighbridgeModule.Repository
         /// <summary>
         /// Sends the truck's new tare weight to the server, then stores the truck locally; a server failure throws.
         /// </summary>
-        public async Task UpdateTruckTareWeight(Truck truck)
+        public Task UpdateTruckTareWeight(Truck truck)
         {
-            await Task.Run(() => new TruckTrackerService().UpdateTruckTareWeight(truck.TruckNumber, truck.TareWeightInKg, truck.TareWeightDate, truck.TareWeightExpiryDate));
+            new TruckTrackerService().UpdateTruckTareWeight(truck.TruckNumber, truck.TareWeightInKg, truck.TareWeightDate, truck.TareWeightExpiryDate);
             LocalDatabase.Connection.InsertOrReplace(truck);
+            return Task.FromResult(0);
         }
     }
 }

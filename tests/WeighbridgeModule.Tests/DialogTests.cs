@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using GenLib.Periphery.Scale;
 using RMSLib.AppData;
@@ -166,7 +165,7 @@ namespace WeighbridgeModule.Tests
 
         /// <summary>
         /// Calls open, which shows a modal T, and runs one step a timer tick while a T is shown (a step returning
-        /// false runs again); closes every modal form after 500 ticks so that a failing test cannot hang.
+        /// false runs again); closes every modal form after 100 ticks so that a failing test cannot hang.
         /// Returns the number of steps done.
         /// </summary>
         private static int Drive<T>(Action open, params Func<T, bool>[] steps) where T : Form
@@ -174,8 +173,6 @@ namespace WeighbridgeModule.Tests
             var done = 0;
             var ticks = 0;
             Exception error = null;
-            var oldContext = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (var timer = new Timer { Interval = 30 })
             {
                 timer.Tick += (s, e) =>
@@ -183,7 +180,7 @@ namespace WeighbridgeModule.Tests
                     var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
                     try
                     {
-                        if (++ticks > 500 || error != null)
+                        if (++ticks > 100 || error != null)
                         {
                             Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
                         }
@@ -198,14 +195,7 @@ namespace WeighbridgeModule.Tests
                     }
                 };
                 timer.Start();
-                try
-                {
-                    open();
-                }
-                finally
-                {
-                    SynchronizationContext.SetSynchronizationContext(oldContext);
-                }
+                open();
             }
             if (error != null)
             {
