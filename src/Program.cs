@@ -47,8 +47,10 @@ namespace WeighbridgeModule
 
             var viewModel = new TicketViewModel(session, ticket);
             viewModel.Init();
-            var form = new Form { Text = string.Format("Ticket #{0}", viewModel.TicketNumber), ClientSize = new System.Drawing.Size(444, 177) };
-            form.Controls.Add(new WeightEditorView { ViewModel = viewModel, Dock = DockStyle.Fill });
+            var view = new WeightEditorView { ViewModel = viewModel };
+            var form = new Form { Text = string.Format("Ticket #{0}", viewModel.TicketNumber), ClientSize = view.Size };
+            view.Dock = DockStyle.Fill;
+            form.Controls.Add(view);
             form.FormClosed += (sender, e) => viewModel.Dispose();
             return form;
         }
