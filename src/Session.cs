@@ -211,12 +211,14 @@ namespace WeighbridgeModule
         /// </summary>
         public Ticket FindTicket(string ticketNumber)
         {
-            var ticket = LoadTicket(ticketNumber);
+            var ticket = LocalDatabase.Connection.Find<Ticket>(ticketNumber);
             if (ticket != null)
             {
+                LoadRelations(ticket);
                 foreach (var sub in LocalDatabase.Connection.Table<Ticket>().Where(x => x.MasterTicketNumber == ticketNumber).ToList())
                 {
-                    ticket.SubTickets.Add(LoadTicket(sub.TicketNumber));
+                    LoadRelations(sub);
+                    ticket.SubTickets.Add(sub);
                 }
             }
             return ticket;
@@ -324,14 +326,10 @@ namespace WeighbridgeModule
             }
         }
 
-        private static Ticket LoadTicket(string ticketNumber)
+        private static void LoadRelations(Ticket ticket)
         {
             var db = LocalDatabase.Connection;
-            var ticket = db.Find<Ticket>(ticketNumber);
-            if (ticket == null)
-            {
-                return null;
-            }
+            var ticketNumber = ticket.TicketNumber;
             ticket.Sync = db.Find<SyncInfo>(ticket.SyncInfoId) ?? new SyncInfo();
             ticket.Logs = db.Table<LogItem>().Where(x => x.TicketNumber == ticketNumber).OrderBy(x => x.Id).ToList();
             ticket.Photos = db.Table<Photo>().Where(x => x.TicketNumber == ticketNumber).ToList();
@@ -343,7 +341,6 @@ namespace WeighbridgeModule
             {
                 ticket.TrailerTickets.Add(Ticket.CreateTrailerTicket(ticket, gross[i], tare[i], uom));
             }
-            return ticket;
         }
     }
 }
