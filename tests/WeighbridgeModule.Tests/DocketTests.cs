@@ -37,7 +37,7 @@ namespace WeighbridgeModule.Tests
             string pdf, jasper;
             Assert.Null(vm.GeneratePrintDocket(out pdf, out jasper));
             Assert.Equal(expectedTemplate, jasper);
-            var text = File.ReadAllText(pdf, Encoding.GetEncoding("ISO-8859-1")); File.Copy(pdf, "/tmp/keep-" + expectedTemplate + ".pdf", true);
+            var text = File.ReadAllText(pdf, Encoding.GetEncoding("ISO-8859-1"));
             Assert.Contains("(Template: " + expectedTemplate + ")", text);
             return text;
         }

@@ -94,6 +94,94 @@ namespace WeighbridgeModule.Tests
             }
         }
 
+        [Fact]
+        public void BookingIsLinkedCheckedAgainstItsScheduledWeightAndUnlinked()
+        {
+            using (new TestEnvironment())
+            {
+                Program.Settings.ScheduledWeightEnabled = true;
+                var session = new Session();
+                LocalDatabase.Connection.Insert(new Booking
+                {
+                    BookingNum = "B1", CustomerNumber = 7, ContainerType = "SKIP", WasteType = "CONC", ServiceFunction = TicketServiceFunction.In,
+                    PurchaseOrderNum = "PO9", ScheduledWeight = new WeightData(4000), ScheduledWeightTolerance = 10
+                });
+                var vm = WeighedInTicket(session);
+                vm.SetBooking(session.FindBooking("B1", true));
+                Assert.Equal(new object[] { "B1", 7m, "SKIP", "CONC", "PO9", true },
+                    new object[] { vm.Ticket.BookingNum, vm.Ticket.CustomerNumber, vm.Ticket.ContainerType, vm.Ticket.WasteType, vm.PONumber, vm.Ticket.LinkedToExistingBooking });
+                vm.Validate();
+                Assert.Null(vm.ValidationResultForSaving.FindByFieldName("ScheduledWeight"));
+
+                vm.UseManualWeightOut(new WeightData(7000));
+                vm.Validate();
+                Assert.Equal(ValidationResultType.Warning, vm.ValidationResultForSaving.FindByFieldName("ScheduledWeight").Type);
+
+                vm.SetBooking(null);
+                Assert.Null(vm.Ticket.BookingNum);
+                Assert.False(vm.Ticket.LinkedToExistingBooking);
+                Assert.Equal(string.Empty, vm.PONumber);
+            }
+        }
+
+        [Fact]
+        public void TicketDetailsAreSavedAndReadBack()
+        {
+            using (new TestEnvironment())
+            {
+                var session = new Session();
+                LocalDatabase.Connection.InsertAll(new object[]
+                {
+                    new Customer { Number = 7, Name = "Acme Waste", Class = "TRADE" },
+                    new Vendor { Id = "H1", VendorNumber = 42, IsHauler = true }
+                });
+                var vm = WeighedInTicket(session);
+                vm.SetCustomer("7", session.Customers.FindCustomer("7", false));
+                vm.SetSuburb(new Suburb { Name = "Ryde", State = "NSW", PostCode = "2112" });
+                vm.UpdateHaulerNumber(0);
+                int quantity;
+                Assert.Equal("Invalid number.", vm.ValidateQuantityInput("x", out quantity));
+                Assert.Null(vm.ValidateQuantityInput("3", out quantity));
+                vm.UpdateQuantity(quantity);
+                vm.UpdateVolume(2.5m);
+                vm.PONumber = " PO1 ";
+                var time = new DateTime(2026, 12, 1, 8, 30, 0);
+                vm.ModifyTicketTime(time);
+                vm.Save();
+
+                var back = session.FindTicket("1");
+                Assert.Equal(new object[] { 7m, "Acme Waste", "TRADE", "Ryde", "NSW", "2112", 42m, 3, 2.5m, "PO1", time },
+                    new object[] { back.CustomerNumber, back.CustomerName, back.CustomerClass, back.SuburbName, back.SuburbState, back.SuburbPostCode,
+                        back.HaulerNumber, back.Quantity, back.VolumeAmount, back.PONumber, back.GenerationTime });
+            }
+        }
+
+        [Fact]
+        public void CorrectionOfAnAcceptedTicketCompletesItWithTheNewWeight()
+        {
+            using (new TestEnvironment())
+            {
+                var session = new Session();
+                var vm = WeighedInTicket(session);
+                vm.Ticket.Status = TicketStatus.AcceptedBySpotter;
+                session.AddTicket(vm.Ticket);
+
+                var reopened = new TicketViewModel(session, session.FindTicket("1"));
+                reopened.Init();
+                Assert.True(reopened.MakeCorrectionEnabled);
+                Assert.False(reopened.WeightOutEnabled);
+                reopened.MakeCorrection();
+                Assert.True(reopened.WeightOutEnabled);
+                reopened.UseManualWeightOut(new WeightData(9000));
+                reopened.SaveAsCompleted();
+
+                var back = session.FindTicket("1");
+                Assert.Equal(TicketStatus.Completed, back.Status);
+                Assert.Equal(new WeightData(9000), back.WeightOut);
+                Assert.Equal(new WeightData(3000), back.WeightNet);
+            }
+        }
+
         [Theory]
         [InlineData(BillingInfoSource.Customer)]
         [InlineData(BillingInfoSource.CustomerClass)]
