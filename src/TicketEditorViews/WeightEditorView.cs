@@ -377,6 +377,7 @@ namespace WeighbridgeModule.TicketEditorViews
             {
                 ViewModel.UseManualWeightIn(frm.Weight);
             }
+            frm.Dispose();
         }
 
         private void btnModifyWeightOut_Click(object sender, EventArgs e)
@@ -391,6 +392,7 @@ namespace WeighbridgeModule.TicketEditorViews
             {
                 ViewModel.UseManualWeightOut(frm.Weight);
             }
+            frm.Dispose();
         }
 
         private void btnTareWeight_Click(object sender, EventArgs e)
@@ -405,6 +407,7 @@ namespace WeighbridgeModule.TicketEditorViews
             {
                 _viewModel.UseTruckTareWeight();
             }
+            frm.Dispose();
         }
         #endregion
 

@@ -2040,7 +2040,7 @@ namespace WeighbridgeModule.ViewModel
             }
             catch (Exception ex)
             {
-                _lastReaclculationError = string.Format(string.Format("ERROR: {0}", ex.Message));
+                _lastReaclculationError = string.Format("ERROR: {0}", ex.Message);
                 OnBillingUpdated(StatusMessageType.Error, _lastReaclculationError);
             }
             finally
@@ -3112,6 +3112,7 @@ namespace WeighbridgeModule.ViewModel
             if (!GetTruckScaleAndDirection())
             {
                 Logger.Warn(LogSource, string.Format("Unable to determine truck's scale id or direction. No traffic light will be switched."));
+                return;
             }
             Logger.Info(LogSource, string.Format("Truck scale id: {0}, direction: {1}", this.m_truckOnScaleId, this.m_truckDirection));
 
