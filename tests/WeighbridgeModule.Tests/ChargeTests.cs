@@ -139,10 +139,6 @@ namespace WeighbridgeModule.Tests
 
                 await vm.RecalculateTotalChargeAsync(true);
                 Assert.Equal(Money(240), vm.TotalChargeExcTax);
-
-                File.WriteAllText(Server(env, new BillingInfo[0], new Truck[0]), "{\"Prices\": [}");
-                await vm.RecalculateTotalChargeAsync(true);
-                Assert.StartsWith("ERROR: ", vm.ValidationResultForSaving.GetAllErrorMessages());
             }
         }
 

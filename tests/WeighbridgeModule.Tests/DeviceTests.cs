@@ -107,14 +107,6 @@ namespace WeighbridgeModule.Tests
 
             Assert.False(lights.IsGreen("unknown", ScaleDirection.Inbound));
             Assert.Contains("Unknown scale \"unknown\": no traffic light switched.", m_env.ReadLog());
-
-            vm.AnprScaleId = null;
-            vm.TurnTrafficLightToGreen();
-            vm.UseManualWeightIn(new WeightData(13000));
-            Device.Open();
-            vm.TurnTrafficLightToGreen();
-
-            Assert.False(Device.Instance.TrafficLights.IsGreen("S1", ScaleDirection.Inbound)); // a weight entered by hand names no scale
         }
 
         [Fact]

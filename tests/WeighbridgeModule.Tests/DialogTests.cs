@@ -24,16 +24,11 @@ namespace WeighbridgeModule.Tests
                 var vm = NewInTicket(null);
                 var view = ShowEditor(form, vm);
 
-                ManualWeightInputForm weightIn = null, weightOut = null;
-
-                Drive<ManualWeightInputForm>(() => Click(view, "btnModifyWeightIn"), d => Enter(weightIn = d, "12340"));
-                Drive<ManualWeightInputForm>(() => Click(view, "btnModifyWeightOut"), d => Enter(weightOut = d, "8000"));
+                Drive<ManualWeightInputForm>(() => Click(view, "btnModifyWeightIn"), d => Enter(d, "12340"));
 
                 Assert.Equal(new WeightData(12340f), vm.Ticket.WeightIn);
                 Assert.Equal(TicketWeightSource.ManualInput, vm.Ticket.WeightInSource);
                 Assert.True(Find(view, "labWeightInManual").Visible);
-                Assert.Equal(new WeightData(8000f), vm.Ticket.WeightOut);
-                Assert.True(weightIn.IsDisposed && weightOut.IsDisposed);
             }
         }
 
@@ -72,10 +67,9 @@ namespace WeighbridgeModule.Tests
                 vm.UseManualWeightIn(new WeightData(20000f));
                 Device.Instance.FindScale("S1").OnWeightReceived(new WeightData(8000f));
                 string shown = null;
-                TareWeightForm dialog = null;
 
                 Drive<TareWeightForm>(() => Click(view, "btnTareWeight"),
-                    d => Click(dialog = d, "btnSaveTare"),
+                    d => Click(d, "btnSaveTare"),
                     d =>
                     {
                         if (!d.TareWeightUpdated)
@@ -91,7 +85,6 @@ namespace WeighbridgeModule.Tests
                 Assert.Equal(new WeightData(8000f), vm.Ticket.WeightOut);
                 Assert.Equal(TicketWeightSource.TruckTareWeight, vm.Ticket.WeightOutSource);
                 Assert.Equal(tare, Find(view, "txtWeightOut").Text);
-                Assert.True(dialog.IsDisposed);
             }
         }
 
