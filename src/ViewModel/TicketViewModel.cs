@@ -527,16 +527,16 @@ namespace WeighbridgeModule.ViewModel
                 return true;
             }
 
-            string[] source = new string[0];
+            string[] types = new string[0];
             if (!string.IsNullOrEmpty(truck.ContainerTypes))
             {
-                source = truck.ContainerTypes.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                types = truck.ContainerTypes.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
-            if (source.Length == 0)
+            if (types.Length == 0)
             {
                 return true;
             }
-            if (!source.Contains(contType))
+            if (!types.Contains(contType))
             {
                 return false;
             }
@@ -1154,10 +1154,10 @@ namespace WeighbridgeModule.ViewModel
             }
 
             var function = TicketServiceFunction.Unknown;
-            string text = string.Empty;
+            string code = string.Empty;
             if (wasteType != null)
             {
-                text = wasteType.Code;
+                code = wasteType.Code;
                 function = wasteType.ServiceFunction;
                 this.WasteIdRequired = wasteType.WasteIdRequired;
                 if (this.Ticket.LinkedToExistingBooking)
@@ -1170,13 +1170,13 @@ namespace WeighbridgeModule.ViewModel
                 this.WasteIdRequired = false;
             }
 
-            Logger.Info(LogSource, string.Format("UpdateWasteType: {0}, {1}", text, function));
+            Logger.Info(LogSource, string.Format("UpdateWasteType: {0}, {1}", code, function));
 
-            bool flag = false;
-            if (!string.Equals(this.Ticket.WasteType, text, StringComparison.Ordinal))
+            bool changed = false;
+            if (!string.Equals(this.Ticket.WasteType, code, StringComparison.Ordinal))
             {
-                this.Ticket.WasteType = text;
-                flag = true;
+                this.Ticket.WasteType = code;
+                changed = true;
             }
             if (this.Ticket.ServiceFunction != function)
             {
@@ -1188,9 +1188,9 @@ namespace WeighbridgeModule.ViewModel
                 this.Ticket.ServiceFunction = function;
                 this.ReloadWeights();
                 this.SetDefaultWeights();
-                flag = true;
+                changed = true;
             }
-            if (flag)
+            if (changed)
             {
                 this.UpdateBookingRate();
                 TicketIsModified = true;
@@ -2544,13 +2544,13 @@ namespace WeighbridgeModule.ViewModel
                 this.LinkedBooking = null;
                 return;
             }
-            string a = Ticket.BookingNum;
-            if (this._bookingRate == null || this._bookingRate.BookingNum != a)
+            string bookingNum = Ticket.BookingNum;
+            if (this._bookingRate == null || this._bookingRate.BookingNum != bookingNum)
             {
-                var booking = Session.FindBooking(a, true);
+                var booking = Session.FindBooking(bookingNum, true);
                 if (booking == null)
                 {
-                    Logger.Warn(LogSource, string.Format("Unable to find billing info for booking #{0}", a));
+                    Logger.Warn(LogSource, string.Format("Unable to find billing info for booking #{0}", bookingNum));
                     this._bookingRate = Ticket.GetEmbeddedRate();
                     return;
                 }
@@ -2558,7 +2558,7 @@ namespace WeighbridgeModule.ViewModel
                 info.PurchaseOrderRequired = booking.PurchaseOrderRequired;
                 info.PurchaseOrder = booking.PurchaseOrderNum;
                 info.ServiceFunction = booking.ServiceFunction;
-                info.BookingNum = a;
+                info.BookingNum = bookingNum;
                 info.AllowManualOverride = false;
                 info.BillingUnit = booking != null ? booking.WeightUom : string.Empty;
                 this._bookingRate = info;
