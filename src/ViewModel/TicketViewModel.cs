@@ -344,7 +344,7 @@ namespace WeighbridgeModule.ViewModel
         {
             if (!string.IsNullOrEmpty(ticket.TicketNumber))
             {
-                return ticket.TicketNumber.ToString();
+                return ticket.TicketNumber;
             }
             return "N/A";
         }
@@ -833,7 +833,7 @@ namespace WeighbridgeModule.ViewModel
 
         private ScaleDevice GetFirstValidScale(ScaleDirection direction)
         {
-            ScaleSettings settings = Program.Settings.Scales.FirstOrDefault<ScaleSettings>(e => e.ValidDirections.HasFlag(direction));
+            ScaleSettings settings = Program.Settings.Scales.FirstOrDefault(e => e.ValidDirections.HasFlag(direction));
             if (settings == null)
             {
                 return null;
@@ -1020,9 +1020,9 @@ namespace WeighbridgeModule.ViewModel
                 }
                 if (string.Equals(text, "M3", StringComparison.OrdinalIgnoreCase))
                 {
-                    return new Decimal(10000);
+                    return 10000M;
                 }
-                return new Decimal(1000000000);
+                return 1000000000M;
             }
         }
 
@@ -2058,8 +2058,7 @@ namespace WeighbridgeModule.ViewModel
             _siteRate = null;
             _overriddenRate = null;
 
-            string s = "Ticket is now read-only. Recalculation is disabled.";
-            this.OnBillingUpdated(StatusMessageType.Info, s);
+            this.OnBillingUpdated(StatusMessageType.Info, "Ticket is now read-only. Recalculation is disabled.");
             _billingDetails.Clear();
             if (t.LinkedToExistingBooking)
             {
@@ -2476,8 +2475,7 @@ namespace WeighbridgeModule.ViewModel
             }
             else if (info.Source == BillingInfoSource.CustomerClass)
             {
-                string customerClass = info.CustomerClass;
-                m = string.Format(FormTranslator.T("Using price code \"{0}\" for customer class \"{1}\"."), info.PriceCode, customerClass);
+                m = string.Format(FormTranslator.T("Using price code \"{0}\" for customer class \"{1}\"."), info.PriceCode, info.CustomerClass);
                 this.OnBillingUpdated(StatusMessageType.Info, m);
             }
             else if (info.Source == BillingInfoSource.Customer)
