@@ -47,12 +47,12 @@ namespace WeighbridgeModule.TicketEditorViews
             ViewModel.LinkedBookingChanged += ViewModel_LinkedBookingChanged;
             ViewModel.ValidationResultUpdated += ViewModel_ValidationResultChanged;
             ViewModel.WeightCaptureStatusChanged += ViewModel_WeightCaptureStatusChanged;
-            ViewModel.SelectedScaleIdChanged += ViewModel_SelectedScaleIndexChanged;
+            ViewModel.SelectedScaleIdChanged += ViewModel_SelectedScaleIdChanged;
 
             ViewModel_WeightCaptureStatusChanged(null, null);
 
             // Refresh selected scale
-            ViewModel_SelectedScaleIndexChanged(null, null);
+            ViewModel_SelectedScaleIdChanged(null, null);
 
             // Refresh trailer selection
             OnSelectedTrailerChanged();
@@ -90,7 +90,7 @@ namespace WeighbridgeModule.TicketEditorViews
             btnUpdateWeightOut.Enabled = ViewModel.WeightOutEnabled && ViewModel.SelectedScale != null;
         }
 
-        void ViewModel_SelectedScaleIndexChanged(object sender, EventArgs e)
+        void ViewModel_SelectedScaleIdChanged(object sender, EventArgs e)
         {
             var id = ViewModel.SelectedScaleId;
             multiScaleView1.SelectScale(id);
