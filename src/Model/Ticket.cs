@@ -1288,7 +1288,6 @@ namespace WeighbridgeModule.Model
 
         public int ExtDriverId { get; set; }
 
-        #region New methods
         public override string ToString()
         {
             return string.Format("Ticket [#{0}, " +
@@ -1309,8 +1308,6 @@ namespace WeighbridgeModule.Model
                                                       Paid,
                                                       Sync);
         }
-
-        #endregion
 
         internal void Merge(Ticket another)
         {
